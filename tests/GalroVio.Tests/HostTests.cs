@@ -17,6 +17,7 @@ namespace GalroVio.Tests
     public class HostTests
     {
         private static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GalroVio.exe");
+        private static readonly string LogFile = Path.Combine(Path.GetDirectoryName(Exe), "GalroVio.log");
         private static readonly Lazy<string> TestStore = new Lazy<string>(() =>
         {
             string store = NewFolder();
@@ -106,11 +107,14 @@ namespace GalroVio.Tests
         }
 
         [Fact]
-        public void SignWithoutMatchingCertificateAnswersFetal()
+        public void SignWithoutMatchingCertificateAnswersFetalAndLogsIt()
         {
+            File.Delete(LogFile);
+
             JObject reply = Run(NewFolder(), "{\"action\":\"sign\",\"data\":\"hello\"}").Single();
 
             Assert.Equal("Fetal", (string)reply["content"]);
+            Assert.Contains("ERROR GalroVio.Model.MyHost - Error : !!!!! No Certificate Found !!!!!", File.ReadAllText(LogFile));
         }
 
         [Fact]
