@@ -53,7 +53,7 @@ namespace GalroVio.Model
             {
                 logger.Debug("ProcessReceivedMessage() => Started....");
                 logger.DebugFormat("data = {0}", data);
-                DrareZoCryptoSignature cryptoSignature = new DrareZoCryptoSignature();
+                CryptoSignature cryptoSignature = new CryptoSignature();
                 cryptoSignature.data = data["data"].Value<string>();
                 cryptoSignature.algorithm = HashAlgorithmName.SHA256.ToString();
                 logger.DebugFormat("cryptoSignature = {0}", cryptoSignature);
@@ -233,7 +233,7 @@ namespace GalroVio.Model
                 return new X509Certificate2();
             }
         }
-        public void GetAllCertificateByBrararia()
+        public void GetAllCertificateByStore()
         {
             StoreLocation[] locations = (StoreLocation[])Enum.GetValues(typeof(StoreLocation));
             foreach (StoreLocation location in locations)

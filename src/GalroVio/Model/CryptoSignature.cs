@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 
 namespace GalroVio.Model
 {
-    public class DrareZoCryptoSignature
+    public class CryptoSignature
     {
         public decimal CryptoSignatureId { get; set; }
         public int UD_ID { get; set; }
@@ -13,7 +13,7 @@ namespace GalroVio.Model
         public DateTime CreatedDate { get; set; }
         public string certificate { get; set; }
         public bool? IsVerify { get; set; }
-    public DrareZoCryptoSignature()
+    public CryptoSignature()
         {
             IsVerify = null;
         }
