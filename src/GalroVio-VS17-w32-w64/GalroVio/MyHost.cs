@@ -35,7 +35,7 @@ namespace GalroVio.Model
                 logger.Debug("Verify() => Started....");
                 X509Certificate2 certificate = new X509Certificate2(CertData);
                 RSA rsa = certificate.GetRSAPublicKey();
-                result = rsa.VerifyData(Encoding.UTF8.GetBytes(jsonString), Convert.FromBase64String(signed), new HashAlgorithmName("SHA512"), RSASignaturePadding.Pkcs1);
+                result = rsa.VerifyData(Encoding.UTF8.GetBytes(jsonString), Convert.FromBase64String(signed), HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
             }
             catch (Exception ex)
             {
@@ -136,7 +136,7 @@ namespace GalroVio.Model
                             X509Certificate2 cert2;
                             cert2 = new X509Certificate2(cert.GetRawCertData());
 
-                            bool  res = cert2.GetRSAPublicKey().VerifyData(Encoding.UTF8.GetBytes(dataToSign), Convert.FromBase64String(signedData), new HashAlgorithmName("SHA512"), RSASignaturePadding.Pkcs1);
+                            bool  res = cert2.GetRSAPublicKey().VerifyData(Encoding.UTF8.GetBytes(dataToSign), Convert.FromBase64String(signedData), HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
 
 
 
