@@ -132,7 +132,6 @@ namespace GalroVio.Model
                             };
                        
                        
-                            RSA temptmp = RSA.Create();
                             X509Certificate2 cert2;
                             cert2 = new X509Certificate2(cert.GetRawCertData());
 
@@ -178,7 +177,7 @@ namespace GalroVio.Model
                                 if (rsa != null)
                                 {
 
-                                    byte[] tt = rsa.SignData(MyStream, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1); ;
+                                    byte[] tt = rsa.SignData(MyStream, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                                     signedData = Encoding.UTF8.GetString(tt);
                                     MyWriter.WriteLine(signedData);
 

@@ -23,7 +23,7 @@ namespace GalroVio.Model
         {
             if (String.IsNullOrEmpty(incomig))
             {
-                throw new ArgumentException($"message", nameof(incomig));
+                throw new ArgumentException("message", nameof(incomig));
             }
         }
         public override string ToString()
