@@ -170,15 +170,15 @@ namespace GalroVio.Model
                             while (result.MoveNext())
                             {
 
-                                X509Certificate2 tmp = result.Current;
-                                Console.WriteLine(tmp.GetRSAPrivateKey() as RSACryptoServiceProvider);
+                                X509Certificate2 cert = result.Current;
+                                Console.WriteLine(cert.GetRSAPrivateKey() as RSACryptoServiceProvider);
 
-                                RSA rsa = tmp.GetRSAPrivateKey();
+                                RSA rsa = cert.GetRSAPrivateKey();
                                 if (rsa != null)
                                 {
 
-                                    byte[] tt = rsa.SignData(MyStream, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                                    signedData = Encoding.UTF8.GetString(tt);
+                                    byte[] signature = rsa.SignData(MyStream, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                                    signedData = Encoding.UTF8.GetString(signature);
                                     MyWriter.WriteLine(signedData);
 
                                     Console.ReadLine();
